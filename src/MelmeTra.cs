@@ -212,15 +212,15 @@ namespace MelmeTra
                 Font = new Font("Microsoft YaHei", 15, FontStyle.Bold), Bounds = new Rectangle(24, 22, 380, 34) };
             var sub = new Label { Text = "Windows 版 v2.6.0 · 22 款参考刀模 · 3D 开合 · 授权激活",
                 ForeColor = Color.FromArgb(150, 158, 172), Font = new Font("Microsoft YaHei", 9), Bounds = new Rectangle(24, 58, 390, 22) };
-            var btn1 = MakeButton("一键安装", 98, Color.FromArgb(201, 164, 92), Color.FromArgb(42, 30, 8));
-            var btn2 = MakeButton("卸载", 148, Color.FromArgb(38, 42, 50), Color.FromArgb(207, 214, 226));
-            var btn3 = MakeButton("打开官网", 198, Color.FromArgb(38, 42, 50), Color.FromArgb(207, 214, 226));
+            var installButton = MakeButton("一键安装", 98, Color.FromArgb(201, 164, 92), Color.FromArgb(42, 30, 8));
+            var uninstallButton = MakeButton("卸载", 148, Color.FromArgb(38, 42, 50), Color.FromArgb(207, 214, 226));
+            var websiteButton = MakeButton("打开官网", 198, Color.FromArgb(38, 42, 50), Color.FromArgb(207, 214, 226));
             // The window is hidden before the prompts and closed afterwards, which ends
             // Application.Run. Main therefore returns 0 whatever Install or Uninstall returned.
-            btn1.Click += (s, e) => { Hide(); Program.Install(false); Close(); };
-            btn2.Click += (s, e) => { Hide(); Program.Uninstall(false); Close(); };
-            btn3.Click += (s, e) => { try { Process.Start("https://dieline-tools.example/app/download.html"); } catch { } };
-            Controls.AddRange(new Control[] { title, sub, btn1, btn2, btn3 });
+            installButton.Click += (s, e) => { Hide(); Program.Install(false); Close(); };
+            uninstallButton.Click += (s, e) => { Hide(); Program.Uninstall(false); Close(); };
+            websiteButton.Click += (s, e) => { try { Process.Start("https://dieline-tools.example/app/download.html"); } catch { } };
+            Controls.AddRange(new Control[] { title, sub, installButton, uninstallButton, websiteButton });
         }
         /// <summary>
         /// Buttons share x 24 and a height of 38. Their y values of 98, 148 and 198 leave a
