@@ -22,7 +22,7 @@ namespace MelmeTra
     internal static class Program
     {
         const string DestRel = @"Adobe\CEP\extensions\store.pelravan.dielinepro";
-        const string Ver = "2.6.0";
+        internal const string Ver = "2.6.0";
         /// <summary>
         /// Rebuilt on every access from the roaming AppData folder plus DestRel, so it always
         /// follows the user running the process.
@@ -202,7 +202,7 @@ namespace MelmeTra
     {
         public Wizard()
         {
-            Text = "tellanix·智能刀模 v2.6.0";
+            Text = "tellanix·智能刀模 v" + Program.Ver;
             ClientSize = new Size(430, 250);
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -210,7 +210,7 @@ namespace MelmeTra
             BackColor = Color.FromArgb(22, 24, 29);
             var title = new Label { Text = "tellanix·智能刀模", ForeColor = Color.White,
                 Font = new Font("Microsoft YaHei", 15, FontStyle.Bold), Bounds = new Rectangle(24, 22, 380, 34) };
-            var sub = new Label { Text = "Windows 版 v2.6.0 · 22 款参考刀模 · 3D 开合 · 授权激活",
+            var sub = new Label { Text = "Windows 版 v" + Program.Ver + " · 22 款参考刀模 · 3D 开合 · 授权激活",
                 ForeColor = Color.FromArgb(150, 158, 172), Font = new Font("Microsoft YaHei", 9), Bounds = new Rectangle(24, 58, 390, 22) };
             var installButton = MakeButton("一键安装", 98, Color.FromArgb(201, 164, 92), Color.FromArgb(42, 30, 8));
             var uninstallButton = MakeButton("卸载", 148, Color.FromArgb(38, 42, 50), Color.FromArgb(207, 214, 226));
