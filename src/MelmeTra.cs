@@ -161,8 +161,7 @@ namespace MelmeTra
 
         static void Extract(string dest)
         {
-            var asm = Assembly.GetExecutingAssembly();
-            using (var s = asm.GetManifestResourceStream("payload.zip"))
+            using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
             {
                 if (s == null) throw new Exception("安装包缺少资源");
                 // The resource stream is copied to a fixed temp path first, because
